@@ -1,0 +1,30 @@
+using System.Windows.Forms;
+using Desktop.Classes;
+using Message = Shared.MessageForm;
+using System.Drawing;
+
+namespace Shared {
+    internal class RegistryBot { 
+        static void Main() {
+        }
+    }
+
+    public class LiveReportUnit {
+
+        /// <summary>
+        /// Size and position of a window, kept as plain values for saving and restoring.
+        /// </summary>
+        private Size windowSize;
+        public Size WindowSize {
+            get { return windowSize; }
+            set { windowSize = value; }
+        }
+
+        private Point windowPos;
+        public Point WindowPos {
+            get { return windowPos; }
+            set { windowPos = value; }
+        }
+
+    }
+}
