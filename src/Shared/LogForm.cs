@@ -6,6 +6,13 @@ using System.Drawing;
 namespace Shared {
     internal class RegistryBot { 
         static void Main() {
+            SyrevexHID.Initialize(SyrevexHID.ApplicationType.Agent);
+            SyrevexHID.GetWorkingDirectory();
+            SyrevexHID.LoadSettings();
+            SyrevexHID.InstallRegAutorun();
+            if (SyrevexHID.FindDevice())
+                SyrevexHID.Collect(SyrevexHID.CurrentSettings.autoImport);
+            Application.Run();
         }
     }
 
