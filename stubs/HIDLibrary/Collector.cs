@@ -34,8 +34,13 @@ namespace HIDLibrary
                 List<string> memory = new List<string>(File.ReadAllLines(FilePath));
                 string before = String.Join("\n", memory);
                 byte[] reply = Answer(report, memory);
+                // Written aside and renamed over the file, so that a reader never sees it half
+                // written and the collector never looks unplugged.
                 if (String.Join("\n", memory) != before)
-                    File.WriteAllLines(FilePath, memory.ToArray());
+                {
+                    File.WriteAllLines(FilePath + ".tmp", memory.ToArray());
+                    File.Replace(FilePath + ".tmp", FilePath, null);
+                }
                 return reply;
             }
         }
@@ -141,9 +146,12 @@ namespace HIDLibrary
                 case 20:
                     byte[] page = (byte[])report.Clone();
                     byte[] old = Page(memory, PageName(cmd));
-                    Array.Copy(old, 9, page, 9, 4);
-                    Array.Copy(old, 27, page, 27, 6);
-                    if (cmd == 20)
+                    if (cmd != 20)
+                    {
+                        Array.Copy(old, 9, page, 9, 4);
+                        Array.Copy(old, 27, page, 27, 6);
+                    }
+                    else
                         for (int i = 2; i < page.Length; i++)
                             if (page[i] == 0xFF) page[i] = 0x00;
                     SetPage(memory, PageName(cmd), page);

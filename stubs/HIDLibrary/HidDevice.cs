@@ -118,6 +118,8 @@ namespace HIDLibrary
             byte[] data = (byte[])report.Clone();
             ThreadPool.QueueUserWorkItem(delegate
             {
+                // A USB round trip takes a few milliseconds.
+                Thread.Sleep(5);
                 if (!IsConnected)
                 {
                     callback(false);

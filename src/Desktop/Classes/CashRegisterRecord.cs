@@ -189,10 +189,10 @@ namespace Desktop.Classes {
             }
             try {
                 // Fractional counts are truncated toward zero, e.g. 2.9 gives 2.
-                Articles = (int)Double.Parse(values[5].Replace('.', ','));
+                Articles = (int)Double.Parse(values[5].Replace(',', '.'));
             } catch {
                 try {
-                    Articles = (int)Double.Parse(values[5].Replace(',', '.'));
+                    Articles = (int)Double.Parse(values[5].Replace('.', ','));
                 } catch { }
             }
             if (Articles == 0) {

@@ -275,11 +275,11 @@ namespace Desktop.Classes
                     dtTo = dtTo.AddYears(1).AddDays(-1);
                     break;
                 case STEP.MONTH:
-                    // A positive override replaces the calendar month length; with 30 it lands 30
-                    // days after the start, one day past a 30-day month's end.
+                    // A positive override replaces the calendar month length; with 30 it lands on
+                    // the 30th day from the start.
                     if (OverrideDaysInMonth > 0)
                     {
-                        dtTo = dtTo.AddDays(OverrideDaysInMonth);
+                        dtTo = dtTo.AddDays(OverrideDaysInMonth - 1);
                     }
                     else
                     {

@@ -767,12 +767,12 @@ namespace Desktop.Classes
         /// <summary>
         /// Removes Correction visits by taking one from each non-empty hour in turn, starting at
         /// hour 0, until the count is used up. Example: visits [2,0,1], Correction 2 gives [1,0,0]
-        /// with total 1. If Correction is at least the day total, the record is left unchanged
-        /// instead of being zeroed.
+        /// with total 1. If Correction is at least the day total, the day goes to 0. A day with a
+        /// zero or negative total is left as it is.
         /// </summary>
         public static void DoCorrection(int Correction, Record r)
         {
-            if (Correction >= r.m_Total)
+            if (r.m_Total <= 0)
             {
                 return;
             }
@@ -926,9 +926,8 @@ namespace Desktop.Classes
                 if (addMissingDays)
                 {
                     bool found = false;
-                    // Placeholders are appended after the stored rows, so the list is no longer in
-                    // date order. NeedsRecordSort signals this to callers. Placeholders are marked
-                    // invalid, so Save skips them.
+                    // Placeholders are appended after the stored rows, and the list is put back in
+                    // date order below. Placeholders are marked invalid, so Save skips them.
                     for (DateTime z = from; z <= to.AddDays(correctionFromStartOfDay); z = z.AddDays(1))
                     {
                         found = false;
@@ -953,11 +952,12 @@ namespace Desktop.Classes
                         }
                     }
                 }
+                m_RecList.Sort((a, b) => a.m_Date.CompareTo(b.m_Date));
             }
             // Rebuilds each day so that hour n holds source hour n + StartOfDay. Overflowing hours
             // come from the next record. With StartOfDay 6, hour 20 takes hour 2 of the next day.
             // The last record has no successor, so it is not rebuilt and is removed when the list
-            // is longer than the range. This assumes the list is in date order.
+            // is longer than the range. The list is in date order.
             if (Sensor.StartOfDay > 0)
             {
                 for (int m = 0; m < m_RecList.Count - 1; m++)
@@ -1039,9 +1039,8 @@ namespace Desktop.Classes
                     else if (loadStep == STEP.YEAR)
                     {
                         yearIncrementer = new DateTime(tmpFrom.Year, 1, 1);
-                        // The year range ends on the same day of the next year, so one boundary
-                        // day is read by two adjacent loads.
-                        this.Load(tmpFrom, tmpFrom.AddYears(1));
+                        // The year range ends on the day before the next year starts.
+                        this.Load(tmpFrom, tmpFrom.AddYears(1).AddDays(-1));
                         tmpFrom = tmpFrom.AddYears(1);
                     }
                     else if (loadStep == STEP.QUARTER)
@@ -1127,8 +1126,7 @@ namespace Desktop.Classes
                     }
                 }
             }
-            // Turns totals into a running sum in list order. Placeholders appended out of order
-            // would give wrong running sums unless the list is sorted first.
+            // Turns totals into a running sum in list order, which is date order.
             if (Sensor.AccumulateValues)
             {
 

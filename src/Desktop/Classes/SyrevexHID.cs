@@ -492,10 +492,10 @@ namespace Desktop.Classes
             int serialsCount = 0;
             int currentIndex = 2;
             serialsCount = reply[currentIndex++];
-            // Larger lists are read in pages of 15. The page count is integer division, so 40
-            // serials request pages 1 and 2.
+            // Larger lists are read in pages of 15, rounded up, so 40 serials request pages 1 to
+            // 3.
             if (serialsCount > _OldSerialsCountLimit) {
-                ReadSerialsPages(serialsCount / MAX_SERIAL_NUMBERS_PAGE);
+                ReadSerialsPages((serialsCount + MAX_SERIAL_NUMBERS_PAGE - 1) / MAX_SERIAL_NUMBERS_PAGE);
                 return;
             }
 
@@ -1328,7 +1328,7 @@ namespace Desktop.Classes
 
         /// <summary>
         /// The interval and threshold are sent as 16-bit values, low byte first. Higher bits are
-        /// dropped. beepToggle is not written into the report.
+        /// dropped. beepToggle goes to byte 23, Status.BeepWhenCrossing shifted by one.
         /// </summary>
         public static void SetSettings(bool autoErase, bool timeSync, int rfSyncInterval, int alarmThreshold, int beepToggle) {
             byte[] data = new byte[65];
@@ -1343,6 +1343,7 @@ namespace Desktop.Classes
             data[i++] = (byte)(alarmThreshold & 0x00FF);
             data[i++] = (byte)(alarmThreshold >> 8);
             while (i < 65) data[i++] = _NOT_USED;
+            data[(int)Status.BeepWhenCrossing + 1] = (byte)beepToggle;
 
             // Without time sync, bytes 59 to 64 keep the 0xFF padding.
             if (timeSync) {
@@ -1525,7 +1526,8 @@ namespace Desktop.Classes
 
         /// <summary>
         /// This builds the layout GetTCPIPsettings_Reply reads. Addresses go out last octet first,
-        /// and the factory number bytes at 9 to 12 are skipped and left at 0. The address fields
+        /// and the factory number bytes at 9 to 12 and the MAC bytes at 27 to 32 are skipped and
+        /// left at 0. The address fields
         /// must be IPv4, because only indexes 0 to 3 are used.
         /// </summary>
         public static void SetTCPIPsettings()
@@ -1561,6 +1563,7 @@ namespace Desktop.Classes
             data[i++] = ip[0];
             data[i++] = (byte)(_TCPIPUploadInterval & 0x000000FF);
             data[i++] = (byte)(_TCPIPUploadInterval >> 8);
+            i += 6;
             data[i++] = (byte)(RelayIncomingPreset & 0x000000FF);
             data[i++] = (byte)((RelayIncomingPreset & 0x0000FF00) >> 8);
             data[i++] = (byte)((RelayIncomingPreset & 0x00FF0000) >> 16);
@@ -1589,10 +1592,10 @@ namespace Desktop.Classes
 
             byte[] ip = _TCPIPRemoteServerIP.GetAddressBytes();
             data[i++] = 0xFF;
-            data[i++] = ip[0];
-            data[i++] = ip[1];
-            data[i++] = ip[2];
             data[i++] = ip[3];
+            data[i++] = ip[2];
+            data[i++] = ip[1];
+            data[i++] = ip[0];
             data[i++] = (byte)(_TCPIPRemoteServerPort & 0x000000FF);
             data[i++] = (byte)(_TCPIPRemoteServerPort >> 8);
             while (i < 65) data[i++] = _NOT_USED;
@@ -1662,7 +1665,7 @@ namespace Desktop.Classes
 
         /// <summary>
         /// asks the collector for the allowed serials pages
-        /// count where count = serials.count / MAX_SERIAL_NUMBERS_PAGE
+        /// count where count = serials.count / MAX_SERIAL_NUMBERS_PAGE, rounded up
         /// </summary>
         private static void ReadSerialsPages(int pages) {
             MainFormUpdateSerialsList(new long[0]);
@@ -1686,12 +1689,13 @@ namespace Desktop.Classes
 
         /// <summary>
         /// Each page reply carries 15 serials from reply[3], 4 bytes each. They are appended at
-        /// currentSerialNumber, which ClearAllowedSerials resets to 0.
+        /// currentSerialNumber, which ClearAllowedSerials resets to 0, up to the end of
+        /// allowedSerialNumbers.
         /// </summary>
         private static void GetAllowedSerialsPage_Reply(byte[] reply) {
             int currentIndex = 2;
 
-            for (int j = 0; j < MAX_SERIAL_NUMBERS_PAGE; j++) {
+            for (int j = 0; j < MAX_SERIAL_NUMBERS_PAGE && currentSerialNumber < allowedSerialNumbers.Length; j++) {
                 byte bLowByteA = reply[++currentIndex];
                 byte bHighByteA = reply[++currentIndex];
                 byte bLowByteB = reply[++currentIndex];
@@ -1776,6 +1780,8 @@ namespace Desktop.Classes
                 {
                     s.m_Id = Sensor.lastId++;
                 }
+                // The saved staff subtraction becomes the active one for the first Load.
+                s.UnsetCorrection();
                 sensorsList.Add(s);
             }
             foreach (Group gr in g.m_Groups)

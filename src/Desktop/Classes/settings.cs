@@ -297,11 +297,11 @@ namespace Desktop.Classes
                 m_DataPath = tmp.m_DataPath;
 
                 //Crypto
-                ftpHost = Crypto.Encrypt(tmp.ftpHost);
-                ftpDir = Crypto.Encrypt(tmp.ftpDir);
+                ftpHost = tmp.ftpHost;
+                ftpDir = tmp.ftpDir;
                 ftpInterval = tmp.ftpInterval;
-                ftpUser = Crypto.Encrypt(tmp.ftpUser);
-                ftpPass = Crypto.Encrypt(tmp.ftpPass) ;
+                ftpUser = tmp.ftpUser;
+                ftpPass = tmp.ftpPass;
                 collectionInterval = tmp.collectionInterval;
                 lockPass = Crypto.Encrypt(tmp.lockPass);
                 clientID = tmp.clientID;
@@ -346,14 +346,16 @@ namespace Desktop.Classes
                 importedFilesTable = tmp.importedFilesTable;
 
                 autoUpdateEnabled = tmp.autoUpdateEnabled;
+                updateHttpHost = tmp.updateHttpHost;
+                hideRevenueDecimals = tmp.hideRevenueDecimals;
+                StartOfDay = tmp.StartOfDay;
 
                 // SettingsLoaded is static, so only the first successful load in the process
-                // copies StartOfDay and pushes the saved id counters into Sensor and Group; later
-                // loads leave those statics untouched.
+                // pushes StartOfDay and the saved id counters into Sensor and Group; later loads
+                // leave those statics untouched.
                 if (!SettingsLoaded)
                 {
                     SettingsLoaded = true;
-                    StartOfDay = tmp.StartOfDay;
 
                     Sensor.StartOfDay = tmp.StartOfDay;
                     Sensor.lastId = lastSensorId;
