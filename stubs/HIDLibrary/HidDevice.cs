@@ -25,9 +25,7 @@ namespace HIDLibrary
     {
         public enum ReadStatus
         {
-            Success,
-            NoDataRead,
-            NotConnected
+            Success
         }
 
         public byte[] Data;

@@ -158,6 +158,7 @@ namespace Desktop.Tests
             Registry.CurrentUser.OpenSubKey(path, true).SetValue("ImportDir", "/srv/import");
             SyrevexHID.InstallRegAutorun();
             Assert.Equal("/srv/import", Registry.CurrentUser.OpenSubKey(path).GetValue("ImportDir"));
+            Registry.CurrentUser.DeleteSubKeyTree(path, false);
         }
     }
 }
