@@ -52,14 +52,15 @@ namespace HIDLibrary
             reply[1] = cmd;
             List<string> allowed = Items(memory, "allowed");
             List<string> inRange = Items(memory, "inrange");
+            List<string> notes = Items(memory, "note");
+            List<string> today = Items(memory, "today");
             switch (cmd)
             {
                 case 4:
                     Array.Copy(Page(memory, "status"), 2, reply, 2, 63);
-                    reply[2] = (byte)Items(memory, "today").Count;
-                    int notes = Items(memory, "note").Count;
-                    reply[3] = (byte)(notes & 0xFF);
-                    reply[4] = (byte)(notes >> 8);
+                    reply[2] = (byte)today.Count;
+                    reply[3] = (byte)(notes.Count & 0xFF);
+                    reply[4] = (byte)(notes.Count >> 8);
                     List<string> clock = Items(memory, "clock");
                     DateTime now = DateTime.Now;
                     if (clock.Count > 0)
@@ -84,13 +85,13 @@ namespace HIDLibrary
                     }
                     return reply;
                 case 6:
-                    return Note(reply, Items(memory, "note"), Items(memory, "note").Count, report[2] + (report[3] << 8));
+                    return Note(reply, notes, notes.Count, report[2] + (report[3] << 8));
                 case 7:
-                    return Note(reply, Items(memory, "today"), Items(memory, "today").Count, report[2]);
+                    return Note(reply, today, today.Count, report[2]);
                 case 8:
-                    return Note(reply, Items(memory, "error"), Items(memory, "note").Count, report[2] + (report[3] << 8));
+                    return Note(reply, Items(memory, "error"), notes.Count, report[2] + (report[3] << 8));
                 case 9:
-                    return Note(reply, Items(memory, "todayerror"), Items(memory, "today").Count, report[2]);
+                    return Note(reply, Items(memory, "todayerror"), today.Count, report[2]);
                 case 10:
                     reply[2] = (byte)allowed.Count;
                     for (int i = 0; i < allowed.Count && i < 10; i++)

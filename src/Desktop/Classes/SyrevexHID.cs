@@ -1527,8 +1527,7 @@ namespace Desktop.Classes
         /// <summary>
         /// This builds the layout GetTCPIPsettings_Reply reads. Addresses go out last octet first,
         /// and the factory number bytes at 9 to 12 and the MAC bytes at 27 to 32 are skipped and
-        /// left at 0. The address fields
-        /// must be IPv4, because only indexes 0 to 3 are used.
+        /// left at 0. The address fields must be IPv4, because only indexes 0 to 3 are used.
         /// </summary>
         public static void SetTCPIPsettings()
         {
