@@ -96,9 +96,17 @@ namespace Desktop.Tests
             bool paired = false;
             SyrevexHID.SetSerialSearchCompleteCallback(() => paired = true);
             SyrevexHID.ConnectNewSensor();
-            TestFolder.Wait(() => paired && Application.OpenForms.Count > 0, 10000, false);
-            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-                f.Invoke(new Action(f.Close));
+            // The confirmation box blocks the reply thread until it is closed.
+            TestFolder.Wait(() =>
+            {
+                try
+                {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                        if (f.IsHandleCreated) f.BeginInvoke(new Action(f.Close));
+                }
+                catch (Exception) { }
+                return paired;
+            });
             Assert.Equal(new[] { "allowed 50000003" }, TestFolder.CollectorLines("allowed"));
             SyrevexHID.SetSerialSearchCompleteCallback(null);
         }
