@@ -28,11 +28,15 @@ namespace Desktop.Tests
                 TestFolder.Day("note", "30000001", "2026-01-05", 9, 50),
                 TestFolder.Day("today", "30000001", "2026-01-06", 10, 7),
                 TestFolder.Day("today", "30000002", "2026-01-06", 11, 9));
-            List<Record> handed = null;
+            List<Record> handed = null, first = null;
             SyrevexHID.updateSensorsVoid = l => handed = new List<Record>(l);
             SyrevexHID.Initialize(SyrevexHID.ApplicationType.USBConfigurator);
             try
             {
+                SyrevexHID.GetStatus();
+                TestFolder.Wait(() => handed != null);
+                first = handed;
+                handed = null;
                 SyrevexHID.GetStatus();
                 TestFolder.Wait(() => handed != null);
             }
@@ -46,7 +50,10 @@ namespace Desktop.Tests
             Assert.Equal(new DateTime(2026, 1, 6), r.m_Date);
             Assert.Equal(7, r.m_Visits[10]);
             Assert.Equal("30000001", r.ownerSensor.m_Serial);
-            Assert.Equal(7, r.ownerSensor.m_RecList.Find(x => x.m_Date == r.m_Date).m_Total);
+            Assert.Equal(7, r.m_Total);
+            // Each read's records are attached once: the sensor holds one record of each read.
+            Assert.Equal(2, r.ownerSensor.m_RecList.Count);
+            Assert.Single(r.ownerSensor.m_RecList, x => x == first.Find(f => f.Serial == "30000001"));
             TestFolder.Wait(() => TestFolder.CollectorLines("clock").Count == 1);
         }
 

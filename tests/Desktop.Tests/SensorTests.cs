@@ -97,6 +97,9 @@ namespace Desktop.Tests
             s.Load(D(2024, 12, 31), D(2025, 1, 19), STEP.WEEK);
             Assert.Equal(new[] { 14, 0, 0 }, Totals(s));
             Assert.Equal(new[] { D(2024, 12, 30), D(2025, 1, 6), D(2025, 1, 13) }, s.m_RecList.ConvertAll(r => r.m_Date));
+            s.Load(D(2025, 1, 1), D(2025, 1, 12), STEP.WEEK);
+            Assert.Equal(new[] { 12, 0 }, Totals(s));
+            Assert.Equal(new[] { D(2024, 12, 30), D(2025, 1, 6) }, s.m_RecList.ConvertAll(r => r.m_Date));
 
             s.Load(D(2025, 1, 1), D(2025, 3, 31), STEP.MONTH);
             Assert.Equal(new[] { 12, 16, 0 }, Totals(s));
@@ -111,12 +114,13 @@ namespace Desktop.Tests
         }
 
         [Fact]
-        public void WindowComesBeforeStaffSubtraction()
+        public void OneShotWindowComesBeforeSubtractionOnEveryDayOfOneLoad()
         {
             Record r = Day(D(2025, 5, 5), 7, 5);
             r.m_Visits[10] = 4;
             r.m_Total = 9;
-            Sensor s = Saved("83000001", false, r);
+            Sensor s = Saved("83000001", false, r, Day(D(2025, 5, 6), 10, 3), Day(D(2025, 6, 2), 10, 3));
+            s.StaffSub = 1;
             s.SetWindow(8, 18);
             s.SetCorrection(2);
             s.Load(D(2025, 5, 5), D(2025, 5, 5));
@@ -125,8 +129,12 @@ namespace Desktop.Tests
             s.SetCorrection(10);
             s.Load(D(2025, 5, 5), D(2025, 5, 5));
             Assert.Equal(0, s.m_RecList[0].m_Total);
-            s.Load(D(2025, 5, 5), D(2025, 5, 5));
-            Assert.Equal(9, s.m_RecList[0].m_Total);
+            s.SetWindow(8, 18);
+            s.SetCorrection(2);
+            s.Load(D(2025, 5, 1), D(2025, 6, 30), STEP.MONTH);
+            Assert.Equal(new[] { 3, 1 }, Totals(s));
+            s.Load(D(2025, 5, 5), D(2025, 5, 6));
+            Assert.Equal(new[] { 8, 2 }, Totals(s));
         }
 
         [Fact]
@@ -184,22 +192,30 @@ namespace Desktop.Tests
         [Fact]
         public void RunningSumsInDateOrderWithMissingDaysFilled()
         {
-            Sensor s = Saved("87000001", false, Day(D(2025, 9, 1), 23, 2), Day(D(2025, 9, 3), 23, 3));
+            Record first = Day(D(2025, 9, 1), 9, 1);
+            first.m_Visits[23] = 1;
+            first.m_Total = 2;
+            Record third = Day(D(2025, 9, 3), 10, 1);
+            third.m_Visits[23] = 2;
+            third.m_Total = 3;
+            Sensor s = Saved("87000001", false, first, third, Day(D(2025, 9, 4), 12, 5), Day(D(2025, 10, 2), 8, 4));
             Sensor.AccumulateValues = true;
             try
             {
-                s.Load(D(2025, 9, 1), D(2025, 9, 3));
+                s.Load(D(2025, 9, 1), D(2025, 10, 31), STEP.MONTH);
+                Assert.Equal(new[] { 10, 14 }, Totals(s));
+                s.Load(D(2025, 9, 1), D(2025, 9, 4));
             }
             finally
             {
                 Sensor.AccumulateValues = false;
             }
-            Assert.Equal(new[] { D(2025, 9, 1), D(2025, 9, 2), D(2025, 9, 3) }, s.m_RecList.ConvertAll(r => r.m_Date));
+            Assert.Equal(new[] { D(2025, 9, 1), D(2025, 9, 2), D(2025, 9, 3), D(2025, 9, 4) }, s.m_RecList.ConvertAll(r => r.m_Date));
             Assert.False(s.GetRecordByDate(D(2025, 9, 2)).isValid);
-            Assert.Equal(2, s.m_RecList[0].m_Visits[23]);
-            Assert.Equal(new[] { 2, 2, 5 }, Totals(s));
+            Assert.Equal(new[] { 1, 2 }, new[] { s.m_RecList[0].m_Visits[9], s.m_RecList[0].m_Visits[23] });
+            Assert.Equal(new[] { 2, 2, 5, 10 }, Totals(s));
             Assert.Same(s.m_RecList[0], s.GetLastRecord());
-            Assert.Null(s.GetRecordByDate(D(2025, 9, 4)));
+            Assert.Null(s.GetRecordByDate(D(2025, 9, 5)));
         }
 
         [Fact]

@@ -47,6 +47,7 @@ namespace Desktop.Tests
             s.StartOfDay = 6;
             s.updateHttpHost = "https://updates.example/";
             s.hideRevenueDecimals = false;
+            s.autoExport = AutoExportOptions.CSV | AutoExportOptions.XLS;
             s.Save();
 
             if (ext == ".dat")
@@ -71,6 +72,7 @@ namespace Desktop.Tests
                 Assert.Equal(6, loaded.StartOfDay);
                 Assert.Equal("https://updates.example/", loaded.updateHttpHost);
                 Assert.False(loaded.hideRevenueDecimals);
+                Assert.Equal(AutoExportOptions.CSV | AutoExportOptions.XLS, loaded.autoExport);
             }
             finally
             {

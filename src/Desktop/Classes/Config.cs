@@ -2,6 +2,7 @@ namespace Desktop.Classes {
     /// <summary>
     /// Power-of-two values let the formats combine as flags, e.g. CSV | XLS = 5.
     /// </summary>
+    [System.Flags]
     public enum AutoExportOptions
     {
         Disabled = 0,

@@ -914,8 +914,6 @@ namespace Desktop.Classes
                     {
                     }
                     tmp.ownerSensor = this;
-                    if (Sensor.AccumulateValues)
-                        tmp.Accumulate();
                     m_RecList.Add(tmp);
                 }
                 db_Reader.Close();
@@ -979,18 +977,19 @@ namespace Desktop.Classes
                     m_RecList.RemoveAt(m_RecList.Count - 1);
             }
 
-            // Window comes before subtraction, and both run before any summing or halving, so they
-            // act on raw daily hours.
-            foreach (Record r in m_RecList)
+            // Window comes before subtraction, and both run in the day loads only, before any
+            // summing or halving, so they act on raw daily hours. Hours are accumulated after them.
+            if (loadStep == STEP.DAY || loadStep == STEP.HOUR)
             {
-                _tmp = r;
-                DoWindow(_windowFrom, _windowTo, _tmp);
-                DoCorrection(_StaffSub, _tmp);
+                foreach (Record r in m_RecList)
+                {
+                    _tmp = r;
+                    DoWindow(_windowFrom, _windowTo, _tmp);
+                    DoCorrection(_StaffSub, _tmp);
+                    if (Sensor.AccumulateValues)
+                        _tmp.Accumulate();
+                }
             }
-            // Restores the persisted window and subtraction, which ends any one-shot SetWindow or
-            // SetCorrection.
-            UnsetWindow();
-            UnsetCorrection();
             if (loadStep != STEP.DAY && loadStep != STEP.HOUR)
             {
                 double correction;
@@ -1028,7 +1027,7 @@ namespace Desktop.Classes
 
                         this.Load(tmpFrom, tmpFrom.AddDays(localWeekInterval - 1));
                         tmpFrom = tmpFrom.AddDays(localWeekInterval);
-                        if ((correctionTo - tmpFrom).TotalDays >= 7)
+                        if ((correctionTo - tmpFrom).TotalDays >= 6)
                             localWeekInterval = 7;
                     }
                     else if (loadStep == STEP.MONTH)
@@ -1126,7 +1125,15 @@ namespace Desktop.Classes
                     }
                 }
             }
-            // Turns totals into a running sum in list order, which is date order.
+            // Only the outermost load, where DivideBidirectional is set, turns totals into a running
+            // sum in list order, which is date order, and restores the persisted window and
+            // subtraction, which ends any one-shot SetWindow or SetCorrection.
+            if (!DivideBidirectional)
+            {
+                return;
+            }
+            UnsetWindow();
+            UnsetCorrection();
             if (Sensor.AccumulateValues)
             {
 

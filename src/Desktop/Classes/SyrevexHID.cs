@@ -796,6 +796,7 @@ namespace Desktop.Classes
             {
                 UpdateSensor_Phase1_2(r, RecType.Regular);
             }
+            tmpRecList.Clear();
             
             MainFormUpdateSensors(onlineRecords);
             onlineRecords.Clear();
