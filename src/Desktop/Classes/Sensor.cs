@@ -977,19 +977,6 @@ namespace Desktop.Classes
                     m_RecList.RemoveAt(m_RecList.Count - 1);
             }
 
-            // Window comes before subtraction, and both run in the day loads only, before any
-            // summing or halving, so they act on raw daily hours. Hours are accumulated after them.
-            if (loadStep == STEP.DAY || loadStep == STEP.HOUR)
-            {
-                foreach (Record r in m_RecList)
-                {
-                    _tmp = r;
-                    DoWindow(_windowFrom, _windowTo, _tmp);
-                    DoCorrection(_StaffSub, _tmp);
-                    if (Sensor.AccumulateValues)
-                        _tmp.Accumulate();
-                }
-            }
             if (loadStep != STEP.DAY && loadStep != STEP.HOUR)
             {
                 double correction;
@@ -1110,6 +1097,17 @@ namespace Desktop.Classes
             }
             else
             {
+                // Window comes before subtraction, and both run in the day loads only, before any
+                // summing or halving, so they act on raw daily hours. Hours are accumulated after
+                // them.
+                foreach (Record r in m_RecList)
+                {
+                    _tmp = r;
+                    DoWindow(_windowFrom, _windowTo, _tmp);
+                    DoCorrection(_StaffSub, _tmp);
+                    if (Sensor.AccumulateValues)
+                        _tmp.Accumulate();
+                }
                 // Day and hour results are halved only while DivideBidirectional is set.
                 // Aggregated loads clear it, so their per-period sum is halved once above.
                 if (DivideBidirectional && this.m_Bidirectional && currentStep != STEP.SUMMARY)
