@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Desktop.Classes;
 using Microsoft.Win32;
 using Xunit;
@@ -90,6 +91,22 @@ namespace Desktop.Tests
             Assert.Equal(File.ReadAllBytes(Path.Combine(TestFolder.Dir, "72000001.sdb")), sdb.m_FileBytes);
             Assert.Contains(fa.Files, f => f.m_FileName == "settings.xml");
             Assert.Equal(File.ReadAllBytes(export), File.ReadAllBytes(copied));
+
+            // A sensor file that cannot be written keeps the collector's memory.
+            string unwritable = Path.Combine(TestFolder.Dir, "72000002.sdb");
+            Directory.CreateDirectory(unwritable);
+            TestFolder.Collector("type basic", TestFolder.Day("note", "72000002", "2026-02-06", 9, 4));
+            cs.eraseCollectorAfterReading = true;
+            bool copiedAgain = false;
+            SyrevexHID.updateLogVoid = line => copiedAgain |= line.Contains("successfully copied");
+            SyrevexHID.Collect(AutoImportOptions.Local);
+            TestFolder.Wait(() => copiedAgain);
+            Thread.Sleep(200);
+            TestFolder.Wait(() => true);
+            SyrevexHID.updateLogVoid = null;
+            cs.eraseCollectorAfterReading = false;
+            Directory.Delete(unwritable);
+            Assert.Single(TestFolder.CollectorLines("note"));
         }
 
         [Fact]

@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using System.Windows.Forms;
 using Desktop.Classes;
+using HIDLibrary;
 using Xunit;
 using Record = Desktop.Classes.Record;
 
@@ -97,6 +99,9 @@ namespace Desktop.Tests
 
             TestFolder.Collector("type basic");
             SyrevexHID.CheckNewConnection(50000001);
+            // A read that fails while the search waits leaves its timeout running.
+            Thread.Sleep(500);
+            SyrevexHID.DataRead(new HidDeviceData(new byte[65], (HidDeviceData.ReadStatus)1));
             TestFolder.Wait(() => SyrevexHID.searchSerialResult == 0, 15000);
 
             TestFolder.Collector("type basic", "inrange 50000003");

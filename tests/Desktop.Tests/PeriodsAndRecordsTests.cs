@@ -87,6 +87,23 @@ namespace Desktop.Tests
             Assert.Equal(5, sum.Articles);
             Assert.Equal(11.0, sum.Sum);
             Assert.Equal(pos.When, sum.When);
+
+            // A decimal point reads the same where the culture writes a decimal comma.
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(7.5, new CashRegisterRecord(new[] { "CR1", "2024-03-05", "0", "2", "0", "3", "7.5" }).Sum);
+                CashRegisterRecord posComma = new CashRegisterRecord("CR1");
+                line[5] = "2.9";
+                line[14] = "12.50";
+                posComma.SetPOSValues(line);
+                Assert.Equal(2, posComma.Articles);
+                Assert.Equal(12.5, posComma.Sum);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+            }
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.IO;
 using Desktop.Classes;
 using Xunit;
@@ -62,6 +63,20 @@ namespace Desktop.Tests
             Assert.Equal(D(2025, 3, 4), s.m_LastRec);
             s.LoadErrors(D(2025, 3, 1), D(2025, 3, 31));
             Assert.Equal(1, Assert.Single(s.m_ErrList).m_Visits[12]);
+            s.Close();
+
+            // An errors row without visits or total is kept with total 0.
+            using (SQLiteConnection c = new SQLiteConnection("Data Source=" + Path.Combine(TestFolder.Dir, "81000001.sdb")))
+            {
+                c.Open();
+                SQLiteCommand insert = new SQLiteCommand("INSERT INTO errors (date, first_entry, last_entry) VALUES (@d, @d, @d)", c);
+                insert.Parameters.AddWithValue("@d", D(2025, 3, 6));
+                insert.ExecuteNonQuery();
+            }
+            s.LoadAll();
+            Assert.Equal(new[] { 1, 0 }, s.m_ErrList.ConvertAll(r => r.m_Total).ToArray());
+            s.LoadErrors(D(2025, 3, 6), D(2025, 3, 6));
+            Assert.Equal(D(2025, 3, 6), Assert.Single(s.m_ErrList).m_Date);
             s.Close();
 
             Sensor other = Saved("81000002", false, Day(D(2025, 3, 5), 9, 3));
@@ -214,7 +229,7 @@ namespace Desktop.Tests
             Assert.False(s.GetRecordByDate(D(2025, 9, 2)).isValid);
             Assert.Equal(new[] { 1, 2 }, new[] { s.m_RecList[0].m_Visits[9], s.m_RecList[0].m_Visits[23] });
             Assert.Equal(new[] { 2, 2, 5, 10 }, Totals(s));
-            Assert.Same(s.m_RecList[0], s.GetLastRecord());
+            Assert.Same(s.m_RecList[3], s.GetLastRecord());
             Assert.Null(s.GetRecordByDate(D(2025, 9, 5)));
         }
 

@@ -44,6 +44,7 @@ namespace Desktop.Tests
             s.ftpDir = "uploads";
             s.ftpUser = "counter";
             s.ftpPass = "pa55";
+            s.lockPass = "lock-secret";
             s.StartOfDay = 6;
             s.updateHttpHost = "https://updates.example/";
             s.hideRevenueDecimals = false;
@@ -69,6 +70,7 @@ namespace Desktop.Tests
                 Assert.Equal("ftp.example", loaded.ftpInfos[0].Host);
                 Assert.Equal(new[] { "127.0.0.1:2121", "uploads", "counter", "pa55" },
                     new[] { loaded.ftpHost, loaded.ftpDir, loaded.ftpUser, loaded.ftpPass });
+                Assert.Equal("lock-secret", loaded.lockPass);
                 Assert.Equal(6, loaded.StartOfDay);
                 Assert.Equal("https://updates.example/", loaded.updateHttpHost);
                 Assert.False(loaded.hideRevenueDecimals);
@@ -90,6 +92,7 @@ namespace Desktop.Tests
             Settings s = new Settings(path);
             Assert.Empty(s.m_Groups);
             Assert.Empty(new Settings(path).m_Groups);
+            Assert.Equal("<Settings><Groups>broken", File.ReadAllText(path + ".bak"));
             if (ext == ".xml")
                 Assert.Contains("<Settings", File.ReadAllText(path));
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace Desktop.Classes {
     public class CashRegisterRecord {
@@ -122,9 +123,9 @@ namespace Desktop.Classes {
             this.Hours = int.Parse(row[4]);
             this.Articles = int.Parse(row[5]);
 
-            // The sum is tried as written, then with a decimal comma, then with a decimal point;
-            // if all fail Sum stays 0.0.
-            if (!Double.TryParse(row[6], out Sum)) {
+            // The sum is tried with a decimal point in any culture, then with a decimal comma, then
+            // with a decimal point; if all fail Sum stays 0.0.
+            if (!Double.TryParse(row[6].Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out Sum)) {
                 if (!Double.TryParse(row[6].Replace('.', ','), out Sum)) {
                     Double.TryParse(row[6].Replace(',', '.'), out Sum);
                 }   // else store 0.0
@@ -175,7 +176,7 @@ namespace Desktop.Classes {
             Double Sum = 0;
             int Articles = 0;
             try {
-                Sum = Double.Parse(values[14].Replace(',', '.'));
+                Sum = Double.Parse(values[14].Replace(',', '.'), CultureInfo.InvariantCulture);
             } catch {
                 try {
                     Sum = Double.Parse(values[14].Replace('.', ','));
@@ -189,7 +190,7 @@ namespace Desktop.Classes {
             }
             try {
                 // Fractional counts are truncated toward zero, e.g. 2.9 gives 2.
-                Articles = (int)Double.Parse(values[5].Replace(',', '.'));
+                Articles = (int)Double.Parse(values[5].Replace(',', '.'), CultureInfo.InvariantCulture);
             } catch {
                 try {
                     Articles = (int)Double.Parse(values[5].Replace('.', ','));

@@ -89,15 +89,5 @@ namespace Desktop.Classes
         {
             File.WriteAllBytes(plainFile, Decrypt(File.ReadAllBytes(encryptedFile)));
         }
-
-        /// <summary>
-        /// Encrypts a text into Base64; null stays null.
-        /// </summary>
-        public static string Encrypt(string text)
-        {
-            if (text == null)
-                return null;
-            return Convert.ToBase64String(Encrypt(Encoding.UTF8.GetBytes(text)));
-        }
     }
 }

@@ -489,7 +489,7 @@ namespace Desktop.Classes
 
         /// <summary>
         /// Disconnects first so the counts come from a fresh connection. If Connect fails, the
-        /// exception is swallowed and the state check below runs on a possibly null connection.
+        /// failure is logged and thrown to the caller.
         /// </summary>
         public void Update()
         {
@@ -500,7 +500,11 @@ namespace Desktop.Classes
                 {
                     Connect();
                 }
-                catch { }
+                catch (Exception e)
+                {
+                    Console.WriteLine("Cannot open sensor {0} database: {1}", m_Serial, e.Message);
+                    throw;
+                }
             }
             if (db_Conn.State == System.Data.ConnectionState.Open)
             {
@@ -659,7 +663,20 @@ namespace Desktop.Classes
                 m_ErrList = new List<Record>();
                 while (errorsExists && db_Reader.Read())
                 {
-                    rec = new Record(db_Reader.GetDateTime(0), db_Reader.GetDateTime(1), db_Reader.GetDateTime(2), db_Reader.GetString(3), db_Reader.GetInt32(4), 1);
+                    // As with records, an error whose visits or total cannot be read is kept with
+                    // total 0 and only its dates.
+                    try
+                    {
+                        rec = new Record(db_Reader.GetDateTime(0), db_Reader.GetDateTime(1), db_Reader.GetDateTime(2), db_Reader.GetString(3), db_Reader.GetInt32(4), 1);
+                    }
+                    catch (Exception)
+                    {
+                        rec = new Record();
+                        rec.m_Date = db_Reader.GetDateTime(0);
+                        rec.m_FirstEntry = db_Reader.GetDateTime(1);
+                        rec.m_LastEntry = db_Reader.GetDateTime(2);
+                        rec.m_Total = 0;
+                    }
                     try
                     {
                         rec.batteryOk = db_Reader.GetInt32(5) == 1 ? true : false;
@@ -688,8 +705,10 @@ namespace Desktop.Classes
                 {
                     Connect();
                 }
-                catch
+                catch (Exception e)
                 {
+                    Console.WriteLine("Cannot open sensor {0} database: {1}", m_Serial, e.Message);
+                    throw;
                 }
             }
             if (db_Conn.State == System.Data.ConnectionState.Open)
@@ -701,7 +720,18 @@ namespace Desktop.Classes
                 m_ErrList = new List<Record>();
                 while (db_Reader.Read())
                 {
-                    rec = new Record(db_Reader.GetDateTime(0), db_Reader.GetDateTime(1), db_Reader.GetDateTime(2), db_Reader.GetString(3), db_Reader.GetInt32(4), 1);
+                    try
+                    {
+                        rec = new Record(db_Reader.GetDateTime(0), db_Reader.GetDateTime(1), db_Reader.GetDateTime(2), db_Reader.GetString(3), db_Reader.GetInt32(4), 1);
+                    }
+                    catch (Exception)
+                    {
+                        rec = new Record();
+                        rec.m_Date = db_Reader.GetDateTime(0);
+                        rec.m_FirstEntry = db_Reader.GetDateTime(1);
+                        rec.m_LastEntry = db_Reader.GetDateTime(2);
+                        rec.m_Total = 0;
+                    }
                     rec.ownerSensor = this;
 
                     m_ErrList.Add(rec);
@@ -1215,8 +1245,10 @@ namespace Desktop.Classes
                 {
                     Connect();
                 }
-                catch
+                catch (Exception e)
                 {
+                    Console.WriteLine("Cannot open sensor {0} database: {1}", m_Serial, e.Message);
+                    throw;
                 }
             }
             Console.WriteLine("Saving sensor {0} data.", m_Name);
@@ -1277,6 +1309,8 @@ namespace Desktop.Classes
                             }
                         }
                     }
+                    if (Error)
+                        db_Reader.Close();
                 }
             }
             Error = false;
@@ -1329,6 +1363,8 @@ namespace Desktop.Classes
                             catch { }
                         }
                     }
+                    if (Error)
+                        db_Reader.Close();
                 }
             }
             trans.Commit();
@@ -1398,7 +1434,7 @@ namespace Desktop.Classes
         {
             if (m_RecList != null && m_RecList.Count > 0)
             {
-                return m_RecList[0];
+                return m_RecList[m_RecList.Count - 1];
             }
             else
                 return null;

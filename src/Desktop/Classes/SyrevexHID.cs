@@ -417,7 +417,7 @@ namespace Desktop.Classes
                 if (currentAppType == ApplicationType.USBConfigurator)
                     Log("Collector has {0} today's notes.", ConnectedCount);
                 else
-                    Log("Collector has {0} stored notes and {1} today's notes.", StoredNotesRead, TodayNotesRead);
+                    Log("Collector has {0} stored notes and {1} today's notes.", StoredNotesCount, ConnectedCount);
             }
         }
                 
@@ -719,9 +719,9 @@ namespace Desktop.Classes
 
         /// <summary>
         /// A sensor with no saved records takes its last-record date and count from the batch. A
-        /// save failure is ignored, and the batch is then kept in memory.
+        /// save failure is logged and returns false, and the batch is then kept in memory.
         /// </summary>
-        private static void UpdateSensor_Phase2(Sensor s)
+        private static bool UpdateSensor_Phase2(Sensor s)
         {
             if (s.m_Records == 0)
             {
@@ -736,7 +736,12 @@ namespace Desktop.Classes
                 s.Save();
                 s.m_RecList.Clear();
             }
-            catch { }
+            catch (Exception e)
+            {
+                Log("Saving sensor {0} failed: {1}", s.m_Serial, e.Message);
+                return false;
+            }
+            return true;
         }
                 
         public static string GetAppDirectory()
@@ -832,9 +837,10 @@ namespace Desktop.Classes
             tmpErrList.Clear();
 
             Log("Apply Records Phase 2");
+            bool saved = true;
             foreach (Sensor s in sensorsList)
             {
-                UpdateSensor_Phase2(s);
+                saved &= UpdateSensor_Phase2(s);
             }
 
             MainFormUpdateSensors(onlineRecords);
@@ -842,8 +848,8 @@ namespace Desktop.Classes
 
             CurrentSettings.Save();
 
-            // The clear command is queued only after the data has been saved locally.
-            if (CurrentSettings.eraseCollectorAfterReading)            
+            // The clear command is queued only after every sensor's data has been saved locally.
+            if (CurrentSettings.eraseCollectorAfterReading && saved)            
                 ClearCollectorMemory();                
 
             string exFile = System.IO.Path.Combine(GetAppDirectory(), "export.syrevex");
@@ -984,12 +990,12 @@ namespace Desktop.Classes
         /// that the reply answers.
         /// </summary>
         public static void DataRead(HidDeviceData buf) {
-            TimeoutStop();           
-
-            // A failed read returns before ready is reset and before the queue is drained, so the
-            // stalled command only ends when the timeout fires.
+            // A failed read returns before the timeout is stopped, before ready is reset and
+            // before the queue is drained, so the stalled command ends when the timeout fires.
             if (buf.Status != HidDeviceData.ReadStatus.Success)            
                 return;
+
+            TimeoutStop();           
 
             switch (buf.Data[1])
             {
@@ -1265,7 +1271,7 @@ namespace Desktop.Classes
             int i = 0;
             data[i++] = 0;
             data[i++] = _DeleteSerialsFromList;
-            data[i++] = (byte)serialNumbers.Length;            
+            data[i++] = (byte)Array.FindAll(serialNumbers, s => s != 0).Length;            
             for (int j = 0; j < serialNumbers.Length; j++) {
                 if (serialNumbers[j] == 0) continue;                
                 data[i++] = (byte)(serialNumbers[j] & 0xFF);
@@ -1604,8 +1610,8 @@ namespace Desktop.Classes
 
         /// <summary>
         /// The field widths are 31, 16 and 16 bytes, and each field is padded with 0xFF. A string
-        /// longer than its width runs into the next field, and one past the total overruns the
-        /// report. Characters are cast to a byte each, so only single-byte text round-trips.
+        /// longer than its width is cut to the width. Characters are cast to a byte each, so only
+        /// single-byte text round-trips.
         /// </summary>
         public static void SetGPRSsettings2() {
             byte[] data = new byte[65];
@@ -1616,19 +1622,19 @@ namespace Desktop.Classes
 
             data[i++] = 0x00; //Ignored by collector, part of USB protocol
             data[i++] = _SetGPRSsettings2;
-            for (int j = 0; j < apn.Length; j++) {
+            for (int j = 0; j < apn.Length && j <= (int)GPRSsettings2.APNASCIILast - (int)GPRSsettings2.APNASCIIFirst; j++) {
                 data[i++] = (byte)apn[j];
             }
             for (int j = 0; j < (int)GPRSsettings2.APNASCIILast - (int)GPRSsettings2.APNASCIIFirst + 1 - apn.Length; j++) {
                 data[i++] = _NOT_USED;
             }
-            for (int j = 0; j < user.Length; j++) {
+            for (int j = 0; j < user.Length && j <= (int)GPRSsettings2.GPRSNameLast - (int)GPRSsettings2.GPRSNameFirst; j++) {
                 data[i++] = (byte)user[j];
             }
             for (int j = 0; j < (int)GPRSsettings2.GPRSNameLast - (int)GPRSsettings2.GPRSNameFirst + 1 - user.Length; j++) {
                 data[i++] = _NOT_USED;
             }
-            for (int j = 0; j < pass.Length; j++) {
+            for (int j = 0; j < pass.Length && j <= (int)GPRSsettings2.GPRSPassLast - (int)GPRSsettings2.GPRSPassFirst; j++) {
                 data[i++] = (byte)pass[j];
             }
             for (int j = 0; j < (int)GPRSsettings2.GPRSPassLast - (int)GPRSsettings2.GPRSPassFirst + 1 - pass.Length; j++) {
@@ -1786,9 +1792,9 @@ namespace Desktop.Classes
             }
             foreach (Group gr in g.m_Groups)
             {
-                if (g.m_Id == 0)
+                if (gr.m_Id == 0)
                 {
-                    g.m_Id = Group.lastId++;
+                    gr.m_Id = Group.lastId++;
                 }
                 LoadSensors(gr);
             }

@@ -303,7 +303,7 @@ namespace Desktop.Classes
                 ftpUser = tmp.ftpUser;
                 ftpPass = tmp.ftpPass;
                 collectionInterval = tmp.collectionInterval;
-                lockPass = Crypto.Encrypt(tmp.lockPass);
+                lockPass = tmp.lockPass;
                 clientID = tmp.clientID;
 
                 //Extended Settings
@@ -377,7 +377,9 @@ namespace Desktop.Classes
                 }
                 catch { }
                 // Any read or parse failure replaces the stored file at m_Path with fresh
-                // defaults, discarding its previous content.
+                // defaults; its previous content is kept beside it as "<name>.bak".
+                if (File.Exists(m_Path))
+                    File.Copy(m_Path, m_Path + ".bak", true);
                 m_Groups = new List<Group>();
                 NewSettings(m_Path);
             }
@@ -408,8 +410,9 @@ namespace Desktop.Classes
             catch
             {
                 Console.WriteLine("Settings file decryption failed.");
-                // Decryption failure also overwrites the .dat file with defaults; parse failures
-                // after decryption are handled inside LoadXML.
+                // Decryption failure also replaces the .dat file with defaults, keeping it as
+                // "<name>.bak"; parse failures after decryption are handled inside LoadXML.
+                File.Copy(FileName, FileName + ".bak", true);
                 NewSettings(FileName);
             }
         }
