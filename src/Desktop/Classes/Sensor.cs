@@ -12,7 +12,7 @@ namespace Desktop.Classes
 {
     /// <summary>
     /// Holds one sensor's daily records and its settings. It owns a per-sensor SQLite file in
-    /// workingDir, named after SerialOriginal plus SETTINGS_FILE_EXT.
+    /// workingDir, named after SerialOriginal plus DB_FILE_EXT.
     /// </summary>
     public class Sensor
     {
@@ -46,7 +46,7 @@ namespace Desktop.Classes
         /// </summary>
         public static uint lastId;
         [XmlIgnore]
-        public string SETTINGS_FILE_EXT = ".sdb";
+        public string DB_FILE_EXT = ".sdb";
         [XmlIgnore]
         public Group PseudoGroup = null;
         protected DataSet recSet = new DataSet();
@@ -417,7 +417,7 @@ namespace Desktop.Classes
         /// </summary>
         public bool dbDelete()
         {
-            string dbfile = workingDir + "\\" + m_Serial + SETTINGS_FILE_EXT;
+            string dbfile = workingDir + "\\" + m_Serial + DB_FILE_EXT;
             if (System.IO.File.Exists(dbfile))
             {
                 try
@@ -463,7 +463,7 @@ namespace Desktop.Classes
         /// </summary>
         private void Connect()
         {
-            string db_file = workingDir + "\\" + SerialOriginal + SETTINGS_FILE_EXT;
+            string db_file = workingDir + "\\" + SerialOriginal + DB_FILE_EXT;
 
             if (!System.IO.File.Exists(db_file))
             {
@@ -607,14 +607,14 @@ namespace Desktop.Classes
 
                     DateTime d1 = new DateTime();
                     DateTime d2 = new DateTime();
-                    DateTime d3 = new DateTime(); ;
+                    DateTime d3 = new DateTime();
                     try
                     {
                         d1 = db_Reader.GetDateTime(0);
                         d2 = db_Reader.GetDateTime(1);
                         d3 = db_Reader.GetDateTime(2);
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         // Rows with unreadable timestamps are skipped. i still counts them, so the
                         // logged number is the row's position in the query.
@@ -627,7 +627,7 @@ namespace Desktop.Classes
                         // total 0 and only its dates.
                         rec = new Record(d1, d2, d3, db_Reader.GetString(3), db_Reader.GetInt32(4), shiftDirection);
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         rec = new Record();
                         rec.m_Date = db_Reader.GetDateTime(0);
@@ -639,7 +639,7 @@ namespace Desktop.Classes
                     // default.
                     try
                     {
-                        rec.batteryOk = db_Reader.GetInt32(5) == 1 ? true : false;
+                        rec.batteryOk = db_Reader.GetInt32(5) == 1;
                     }
                     catch
                     {
@@ -679,7 +679,7 @@ namespace Desktop.Classes
                     }
                     try
                     {
-                        rec.batteryOk = db_Reader.GetInt32(5) == 1 ? true : false;
+                        rec.batteryOk = db_Reader.GetInt32(5) == 1;
                     }
                     catch
                     {
@@ -780,11 +780,11 @@ namespace Desktop.Classes
             {
                 if (st != STEP.SUMMARY)
                 {
-                    Load(from, to, STEP.DAY, false); ;
+                    Load(from, to, STEP.DAY, false);
                 }
                 else
                 {
-                    Load(from, to, STEP.SUMMARY, false); ;
+                    Load(from, to, STEP.SUMMARY, false);
                 }
             }
             else
@@ -857,11 +857,11 @@ namespace Desktop.Classes
         /// loader, so each summed period is halved once, not once per day.
         /// </summary>
         private static bool DivideBidirectional = true;
-        private static void DontDoDevision()
+        private static void DontDoDivision()
         {
             DivideBidirectional = false;
         }
-        private static void DoDevision()
+        private static void DoDivision()
         {
             DivideBidirectional = true;
         }
@@ -877,7 +877,7 @@ namespace Desktop.Classes
         public void Load(DateTime from, DateTime to, STEP currentStep, bool fulfill)
         {
             List<Record> localTmp;
-            Record tmp, _tmp;
+            Record tmp;
             double correctionFromStartOfDay = 0;
             double diff = (to - from).TotalDays;
             double localWeekInterval = 7;
@@ -928,7 +928,7 @@ namespace Desktop.Classes
                     {
                         tmp = new Record(db_Reader.GetDateTime(0), db_Reader.GetDateTime(1), db_Reader.GetDateTime(2), db_Reader.GetString(3), db_Reader.GetInt32(4), shiftDirection);
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         tmp = new Record();
                         tmp.m_Date = db_Reader.GetDateTime(0);
@@ -938,7 +938,7 @@ namespace Desktop.Classes
                     }
                     try
                     {
-                        tmp.batteryOk = db_Reader.GetInt32(5) == 1 ? true : false;
+                        tmp.batteryOk = db_Reader.GetInt32(5) == 1;
                     }
                     catch
                     {
@@ -948,7 +948,7 @@ namespace Desktop.Classes
                 }
                 db_Reader.Close();
             }
-            int zzz = 0;
+            int sourceHour = 0;
             if (loadStep == STEP.DAY || loadStep == STEP.HOUR)
             {
                 if (addMissingDays)
@@ -992,14 +992,14 @@ namespace Desktop.Classes
                 {
                     for (int n = 0; n < m_RecList[m].m_Visits.Length; n++)
                     {
-                        zzz = n + Sensor.StartOfDay;
-                        if (zzz > 23)
+                        sourceHour = n + Sensor.StartOfDay;
+                        if (sourceHour > 23)
                         {
-                            m_RecList[m].m_Visits[n] = m_RecList[m + 1].m_Visits[zzz - 24];
+                            m_RecList[m].m_Visits[n] = m_RecList[m + 1].m_Visits[sourceHour - 24];
                         }
                         else
                         {
-                            m_RecList[m].m_Visits[n] = m_RecList[m].m_Visits[zzz];
+                            m_RecList[m].m_Visits[n] = m_RecList[m].m_Visits[sourceHour];
                         }
                     }
                 }
@@ -1023,7 +1023,7 @@ namespace Desktop.Classes
                         sd = 7;
                     localWeekInterval = 7 - sd + 1;
                 }
-                DontDoDevision();
+                DontDoDivision();
                 // Each period reloads its days through the DAY path, which resets m_RecList. Those
                 // days are then summed into one record per period.
                 while (tmpFrom <= correctionTo)
@@ -1066,8 +1066,7 @@ namespace Desktop.Classes
                     }
                     foreach (Record r in m_RecList)
                     {
-                        _tmp = r;
-                        tmp += _tmp;
+                        tmp += r;
                     }
                     // Periods whose summed record still has the default date are dropped.
                     if (tmp.m_Date.Year > 1)
@@ -1108,7 +1107,7 @@ namespace Desktop.Classes
                         localTmp.Add(tmp);
                     }
                 }
-                DoDevision();
+                DoDivision();
                 m_RecList = localTmp;
                 // Two-way sensors count each visitor twice, so the summed period is halved here.
                 // Integer division drops the odd visit, so 5 becomes 2.
@@ -1116,12 +1115,11 @@ namespace Desktop.Classes
                 {
                     foreach (Record r in m_RecList)
                     {
-                        _tmp = r;
-                        for (int i = 0; i < _tmp.m_Visits.Length; i++)
+                        for (int i = 0; i < r.m_Visits.Length; i++)
                         {
-                            _tmp.m_Visits[i] /= 2;
+                            r.m_Visits[i] /= 2;
                         }
-                        _tmp.m_Total /= 2;
+                        r.m_Total /= 2;
                     }
                 }
             }
@@ -1132,11 +1130,10 @@ namespace Desktop.Classes
                 // them.
                 foreach (Record r in m_RecList)
                 {
-                    _tmp = r;
-                    DoWindow(_windowFrom, _windowTo, _tmp);
-                    DoCorrection(_StaffSub, _tmp);
+                    DoWindow(_windowFrom, _windowTo, r);
+                    DoCorrection(_StaffSub, r);
                     if (Sensor.AccumulateValues)
-                        _tmp.Accumulate();
+                        r.Accumulate();
                 }
                 // Day and hour results are halved only while DivideBidirectional is set.
                 // Aggregated loads clear it, so their per-period sum is halved once above.
@@ -1144,12 +1141,11 @@ namespace Desktop.Classes
                 {
                     foreach (Record r in m_RecList)
                     {
-                        _tmp = r;
-                        for (int i = 0; i < _tmp.m_Visits.Length; i++)
+                        for (int i = 0; i < r.m_Visits.Length; i++)
                         {
-                            _tmp.m_Visits[i] /= 2;
+                            r.m_Visits[i] /= 2;
                         }
-                        _tmp.m_Total /= 2;
+                        r.m_Total /= 2;
                     }
                 }
             }
@@ -1168,9 +1164,8 @@ namespace Desktop.Classes
                 int sum = 0;
                 foreach (Record r in m_RecList)
                 {
-                    _tmp = r;
-                    _tmp.m_Total = sum + _tmp.m_Total;
-                    sum = _tmp.m_Total;
+                    r.m_Total = sum + r.m_Total;
+                    sum = r.m_Total;
                 }
 
             }
@@ -1199,12 +1194,12 @@ namespace Desktop.Classes
                                                 "@var5,  " +
                                                 "@var6 " +
                                                 ")", db_Conn);
-            parameters[0] = new SQLiteParameter("@var1", (object)r.m_Date);
-            parameters[1] = new SQLiteParameter("@var2", (object)r.m_FirstEntry);
-            parameters[2] = new SQLiteParameter("@var3", (object)r.m_LastEntry);
-            parameters[3] = new SQLiteParameter("@var4", (object)r.m_VisitsStr);
-            parameters[4] = new SQLiteParameter("@var5", (object)r.m_Total);
-            parameters[5] = new SQLiteParameter("@var6", (object)(r.batteryOk ? 1 : 0));
+            parameters[0] = new SQLiteParameter("@var1", r.m_Date);
+            parameters[1] = new SQLiteParameter("@var2", r.m_FirstEntry);
+            parameters[2] = new SQLiteParameter("@var3", r.m_LastEntry);
+            parameters[3] = new SQLiteParameter("@var4", r.m_VisitsStr);
+            parameters[4] = new SQLiteParameter("@var5", r.m_Total);
+            parameters[5] = new SQLiteParameter("@var6", r.batteryOk ? 1 : 0);
             db_Cmd.Parameters.Add(parameters[0]);
             db_Cmd.Parameters.Add(parameters[1]);
             db_Cmd.Parameters.Add(parameters[2]);
@@ -1236,9 +1231,7 @@ namespace Desktop.Classes
             {
                 return;
             }
-            Record r;
             string sql;
-            SQLiteParameter[] parameters = new SQLiteParameter[5];
             if (db_Conn == null || db_Conn.State == System.Data.ConnectionState.Closed)
             {
                 try
@@ -1253,9 +1246,8 @@ namespace Desktop.Classes
             }
             Console.WriteLine("Saving sensor {0} data.", m_Name);
             SQLiteTransaction trans = db_Conn.BeginTransaction();
-            foreach (Record record in m_RecList)
+            foreach (Record r in m_RecList)
             {
-                r = record;
                 // Placeholders from addMissingDays are not stored.
                 if (!r.isValid)
                     continue;
@@ -1304,7 +1296,7 @@ namespace Desktop.Classes
                             {
                                 db_Cmd.ExecuteNonQuery();
                             }
-                            catch (Exception e)
+                            catch (Exception)
                             {
                             }
                         }
@@ -1314,16 +1306,15 @@ namespace Desktop.Classes
                 }
             }
             Error = false;
-            foreach (Record errr in m_ErrList)
+            foreach (Record r in m_ErrList)
             {
-                r = errr;
                 PrepareInsert(r, "errors");
 
                 try
                 {
                     db_Cmd.ExecuteNonQuery();
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     Error = true;
                 }
@@ -1338,7 +1329,7 @@ namespace Desktop.Classes
                     {
                         db_Reader = db_Cmd.ExecuteReader();
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         Error = false;
                     }
@@ -1378,7 +1369,7 @@ namespace Desktop.Classes
         public static bool isSerialValid(string tmps)
         {
             int d1 = 0;
-            string tmpserial = (string)tmps;
+            string tmpserial = tmps;
             if (tmpserial.EndsWith("_copy"))
             {
                 tmpserial = tmps.Remove(tmpserial.Length - 5, 5);
@@ -1396,8 +1387,8 @@ namespace Desktop.Classes
         /// </summary>
         public static bool isSerialValid(int serial)
         {
-            double dummyId = serial / (double)SERIAL_VERIFY_VALUE;
-            if (dummyId >= 1 && dummyId <= 1.5)
+            double ratio = serial / (double)SERIAL_VERIFY_VALUE;
+            if (ratio >= 1 && ratio <= 1.5)
             {
                 return false;
             }
