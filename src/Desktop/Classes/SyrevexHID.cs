@@ -106,8 +106,8 @@ namespace Desktop.Classes
             TotalInAction = 47
         };
 
-        private const int SYREVEX_VID = 0x04d8;  //SYREVEX_VID;
-        private const int SYREVEX_PID = 0xF9C6;  //SYREVEX_PID;
+        private const int SYREVEX_VID = 0x04d8;
+        private const int SYREVEX_PID = 0xF9C6;
         private const byte _DeviceTypeTCPIP = 0xAA;          //Collector with TCP/IP      
         private const byte _DeviceTypeGPRS = 0xAB;           //Collector with GPRS + SMTP                 
         private const byte _NOT_USED = 0xFF;
@@ -174,7 +174,7 @@ namespace Desktop.Classes
         public static List<Record> onlineRecords = new List<Record>();
         public static Settings CurrentSettings;
         public static bool readingRecords = false;
-        private static AutoImportOptions aio;
+        private static AutoImportOptions autoImport;
         private static System.Timers.Timer usbTimeout = null;
         public static double DefaultUsbTimeout = 500000;
         public delegate void Task();
@@ -193,7 +193,7 @@ namespace Desktop.Classes
         public static TaskString updateLogVoid;
 
         public static System.Delegate collectorRemovedVoid2;        
-        private static long[] allowedSerialNumbers = new long[64];                
+        private static long[] allowedSerialNumbers = new long[MAX_SERIAL_NUMBERS];                
         public static long searchSerialResult = 0;
         private static long searchSerial;
         
@@ -224,22 +224,22 @@ namespace Desktop.Classes
             }
         }
 
-        public static void SetSerialSearchCompleteCallback(Task f0) {
-            serialSearchComplete = f0;
+        public static void SetSerialSearchCompleteCallback(Task searchComplete) {
+            serialSearchComplete = searchComplete;
         }
 
 
-        public static void Initialize(Task f0,
-            Task f1, TaskLongA f2, TaskByteA f3,
-            TaskRecordL f4, TaskString f5, Task f6)
+        public static void Initialize(Task collectorInserted,
+            Task collectorRemoved, TaskLongA serialsListUpdate, TaskByteA updateForm,
+            TaskRecordL updateSensors, TaskString updateLog, Task memoryClear)
         {
-            collectorInsertedVoid = f0;
-            collectorRemovedVoid = f1;
-            serialsListUpdateVoid = f2;
-            updateFormVoid = f3;
-            updateSensorsVoid = f4;
-            updateLogVoid = f5;
-            memoryClearVoid = f6;
+            collectorInsertedVoid = collectorInserted;
+            collectorRemovedVoid = collectorRemoved;
+            serialsListUpdateVoid = serialsListUpdate;
+            updateFormVoid = updateForm;
+            updateSensorsVoid = updateSensors;
+            updateLogVoid = updateLog;
+            memoryClearVoid = memoryClear;
         }
 
         public static bool FindDevice()
@@ -353,7 +353,7 @@ namespace Desktop.Classes
         
         public static void Collect(AutoImportOptions opt)
         {
-            aio = opt;
+            autoImport = opt;
             Collect();
         }        
 
@@ -466,12 +466,7 @@ namespace Desktop.Classes
         /// 0x30 0x00 0x00 gives 12345.
         /// </summary>
         private static void CheckNewConnection_Reply(byte[] reply) {
-            int currentIndex = 1;
-            long foundSerial;
-            byte bLowByteA = reply[++currentIndex];
-            int iMediumLowByteA = bLowByteA + (reply[++currentIndex] << 8);
-            int iMediumHighByteA = iMediumLowByteA + (reply[++currentIndex] << 16);
-            foundSerial = iMediumHighByteA + (reply[++currentIndex] << 24);
+            long foundSerial = reply[2] + (reply[3] << 8) + (reply[4] << 16) + (reply[5] << 24);
             // searchSerialResult is a three-way result: the serial on a match, -1 for a different
             // sensor, and 0 when the search times out.
             if (foundSerial == searchSerial) {
@@ -530,8 +525,8 @@ namespace Desktop.Classes
 
             // The count is little endian. For example, bytes 0x2C and 0x01 give 0x012C = 300
             // stored notes.
-            StoredNotesCount = collectorSettings[2] + (collectorSettings[3] << 8);
-            ConnectedCount = collectorSettings[1];
+            StoredNotesCount = collectorSettings[(int)Status.StoredNotesLow] + (collectorSettings[(int)Status.StoredNotesHigh] << 8);
+            ConnectedCount = collectorSettings[(int)Status.SensorsOnline];
 
             onlineSensors.Clear();
             onlineRecords.Clear();
@@ -643,9 +638,9 @@ namespace Desktop.Classes
                 TodayErrorRead = 0;
 
                 if (currentAppType == ApplicationType.USBConfigurator)
-                    FinalizeRecordRead_2();
+                    FinalizeConfiguratorRecordRead();
                 else
-                    FinalizeRecordRead_1();
+                    FinalizeRecordRead();
             }
             readingRecords = false;
         }     
@@ -670,7 +665,7 @@ namespace Desktop.Classes
         /// This is the configurator variant. It creates sensors without a group and attaches only
         /// regular records.
         /// </summary>
-        private static bool UpdateSensor_Phase1_2(Record r, RecType type)
+        private static bool UpdateConfiguratorSensor(Record r, RecType type)
         {
             Sensor s = null;
             Group g = null;
@@ -761,29 +756,29 @@ namespace Desktop.Classes
         /// </summary>
         public static void InstallRegAutorun()
         {
-            RegistryKey oHklmKey = Registry.CurrentUser;
+            RegistryKey oHkcuKey = Registry.CurrentUser;
             object oImportDir;
-            string tmp;
+            string importDir;
 
-            tmp = System.Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+            importDir = System.Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
 
             try
             {
-                oHklmKey = oHklmKey.CreateSubKey("SOFTWARE\\Syrevex\\Statistic");
+                oHkcuKey = oHkcuKey.CreateSubKey("SOFTWARE\\Syrevex\\Statistic");
             }
             catch { }
-            oImportDir = oHklmKey.GetValue("ImportDir", "NULL");
+            oImportDir = oHkcuKey.GetValue("ImportDir", "NULL");
             if (((string)oImportDir).Equals("NULL"))
             {
-                oHklmKey.SetValue("ImportDir", tmp);
+                oHkcuKey.SetValue("ImportDir", importDir);
             }
             else
             {
-                tmp = oImportDir.ToString();
+                importDir = oImportDir.ToString();
             }
-            if (!Directory.Exists(tmp))
+            if (!Directory.Exists(importDir))
             {
-                tmp = System.Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+                importDir = System.Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
             }
         }
 
@@ -791,7 +786,7 @@ namespace Desktop.Classes
 
         #region Client
 
-        static void FinalizeRecordRead_2()
+        static void FinalizeConfiguratorRecordRead()
         {
             readingRecords = true;
 
@@ -799,7 +794,7 @@ namespace Desktop.Classes
 
             foreach (Record r in tmpRecList)
             {
-                UpdateSensor_Phase1_2(r, RecType.Regular);
+                UpdateConfiguratorSensor(r, RecType.Regular);
             }
             tmpRecList.Clear();
             
@@ -813,7 +808,7 @@ namespace Desktop.Classes
         /// Order matters here. Sensors are closed, then records are attached, saved and cleared,
         /// and settings are saved. Only after that is the archive built, so it holds this batch.
         /// </summary>
-        static void FinalizeRecordRead_1()
+        static void FinalizeRecordRead()
         {
             readingRecords = true;
          
@@ -874,12 +869,12 @@ namespace Desktop.Classes
             // never sent.
             if (exportOk)
             {
-                if ((aio & AutoImportOptions.Ftp) == AutoImportOptions.Ftp)
+                if ((autoImport & AutoImportOptions.Ftp) == AutoImportOptions.Ftp)
                 {
                     Log("Uploading exported file to FTP.");
                     UploadToFtp(exFile);
                 }
-                if ((aio & AutoImportOptions.Local) == AutoImportOptions.Local)
+                if ((autoImport & AutoImportOptions.Local) == AutoImportOptions.Local)
                 {
                     Log("Uploading exported file to Local/Network Directory.");
                     UploadToLocalDirectory(exFile);
@@ -1315,12 +1310,12 @@ namespace Desktop.Classes
             // Bytes 2 to 4 are left at 0. The settings start at byte 5, which is
             // collectorSettings[4] shifted by one as in the status reply.
             i += 3;
-            data[i++] = collectorSettings[4];
-            data[i++] = collectorSettings[5];
-            data[i++] = collectorSettings[6];
-            data[i++] = collectorSettings[7];
-            data[i++] = collectorSettings[8];
-            data[i++] = collectorSettings[9];
+            data[i++] = collectorSettings[(int)Status.SensorAutoErase];
+            data[i++] = collectorSettings[(int)Status.ClockAutoSync];
+            data[i++] = collectorSettings[(int)Status.RFSyncPeriodLow];
+            data[i++] = collectorSettings[(int)Status.RFSyncPeriodHigh];
+            data[i++] = collectorSettings[(int)Status.SoundAlarmPeriodLow];
+            data[i++] = collectorSettings[(int)Status.SoundAlarmPeriodHigh];
             while (i < 65) data[i++] = _NOT_USED;
             // The clock goes in the last six bytes, one byte past the Status time offsets 58 to
             // 63. The year is sent as an offset from 2000, so 2024 is sent as 24.
@@ -1744,8 +1739,7 @@ namespace Desktop.Classes
                 firstRun = true;
             }
 
-            Settings settings = new Settings(sXmlPath);
-            CurrentSettings = settings;
+            CurrentSettings = new Settings(sXmlPath);
 
             Group g = null;
             if (CurrentSettings.m_Groups.Count > 0)
@@ -1804,9 +1798,7 @@ namespace Desktop.Classes
         /// format follows String.Format rules, so literal braces in a message must be doubled.
         /// </summary>
         public static void Log(string format, params object[] args) {
-            StringBuilder sb = new StringBuilder();
-            sb.AppendFormat(format, args);
-            string log = string.Format("[{0}] {1}", DateTime.Now, sb.ToString());
+            string log = string.Format("[{0}] {1}", DateTime.Now, string.Format(format, args));
             Console.WriteLine(log);
             UpdateMainFormStatus(log);
         }
@@ -1819,7 +1811,6 @@ namespace Desktop.Classes
         {
             FileArchive fa = null;
             FileObject fo = null;
-            List<String> deleteOldFilesList = new List<string>();
 
             fa = new FileArchive(dest);                
             
