@@ -116,9 +116,9 @@ namespace Desktop.Classes {
             this.Serial = row[0];
             this.When = DateTime.ParseExact(dt, "yyyy-MM-dd", null);
 
-            String itl = row[2].Replace("\u00A0", ""); // Remove &nbsp; whitespace characters
+            String secondsText = row[2].Replace("\u00A0", ""); // Remove &nbsp; whitespace characters
 
-            this.Seconds = int.Parse(itl);
+            this.Seconds = int.Parse(secondsText);
             this.DayOfWeek = int.Parse(row[3]);
             this.Hours = int.Parse(row[4]);
             this.Articles = int.Parse(row[5]);

@@ -35,15 +35,15 @@ namespace Desktop.Classes
 
             // Create the compressed file. 
             fs = new System.IO.FileStream(this.m_Path, System.IO.FileMode.Create);
-            System.IO.Compression.GZipStream Compress =
+            System.IO.Compression.GZipStream gzip =
                 new System.IO.Compression.GZipStream(fs,
                 System.IO.Compression.CompressionMode.Compress);
 
             // Copy the source file into the compression stream.
-            Compress.Write(bytes, 0, bytes.Length);
+            gzip.Write(bytes, 0, bytes.Length);
             // The GZip stream must be closed before the file stream, or the GZip trailer is
             // not written.
-            Compress.Close();
+            gzip.Close();
             fs.Close();
 
             System.IO.FileInfo fiCompressed = new System.IO.FileInfo(this.m_Path);

@@ -233,11 +233,9 @@ namespace Desktop.Classes
 
         private int GetWeekNumber()
         {
-            System.Globalization.CultureInfo ciCurr = System.Globalization.CultureInfo.CurrentCulture;
             // ISO-style week numbering: weeks start on Monday and week 1 is the first with four
             // days in the new year.
-            int weekNum = ciCurr.Calendar.GetWeekOfYear(PeriodStart, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
-            return weekNum;
+            return System.Globalization.CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(PeriodStart, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
         }
 
         /// <summary>
@@ -294,7 +292,6 @@ namespace Desktop.Classes
                     break;
                 case STEP.DAY:
                 default:
-                    dtTo = dtTo.AddDays(0);
                     break;
             }
 
@@ -320,7 +317,7 @@ namespace Desktop.Classes
             {
                 if (PeriodStep == STEP.DAY)
                 {
-                    PeriodStart = DateTime.Now.AddDays(0);
+                    PeriodStart = DateTime.Now;
                 }
                 else if (PeriodStep == STEP.WEEK)
                 {
