@@ -605,14 +605,14 @@ namespace Desktop.Classes
                     else
                         shiftDirection = 1;
 
-                    DateTime d1 = new DateTime();
-                    DateTime d2 = new DateTime();
-                    DateTime d3 = new DateTime();
+                    DateTime date = new DateTime();
+                    DateTime firstEntry = new DateTime();
+                    DateTime lastEntry = new DateTime();
                     try
                     {
-                        d1 = db_Reader.GetDateTime(0);
-                        d2 = db_Reader.GetDateTime(1);
-                        d3 = db_Reader.GetDateTime(2);
+                        date = db_Reader.GetDateTime(0);
+                        firstEntry = db_Reader.GetDateTime(1);
+                        lastEntry = db_Reader.GetDateTime(2);
                     }
                     catch (Exception)
                     {
@@ -625,7 +625,7 @@ namespace Desktop.Classes
                     {
                         // If the visits text or total cannot be read, the record is kept with
                         // total 0 and only its dates.
-                        rec = new Record(d1, d2, d3, db_Reader.GetString(3), db_Reader.GetInt32(4), shiftDirection);
+                        rec = new Record(date, firstEntry, lastEntry, db_Reader.GetString(3), db_Reader.GetInt32(4), shiftDirection);
                     }
                     catch (Exception)
                     {
@@ -876,7 +876,7 @@ namespace Desktop.Classes
         /// </summary>
         public void Load(DateTime from, DateTime to, STEP currentStep, bool fulfill)
         {
-            List<Record> localTmp;
+            List<Record> periodRecords;
             Record tmp;
             double correctionFromStartOfDay = 0;
             double diff = (to - from).TotalDays;
@@ -1012,8 +1012,8 @@ namespace Desktop.Classes
                 double correction;
                 DateTime tmpFrom = from;
                 DateTime correctionTo = to;
-                DateTime yearIncrementer = new DateTime(tmpFrom.Year, 1, 1);
-                localTmp = new List<Record>();
+                DateTime yearStart = new DateTime(tmpFrom.Year, 1, 1);
+                periodRecords = new List<Record>();
                 // The first week runs only up to Sunday. A Monday start gives 7 days, a Wednesday
                 // start gives 5 (7 - 3 + 1), and a Sunday start gives 1.
                 if (loadStep == STEP.WEEK)
@@ -1054,7 +1054,7 @@ namespace Desktop.Classes
                     }
                     else if (loadStep == STEP.YEAR)
                     {
-                        yearIncrementer = new DateTime(tmpFrom.Year, 1, 1);
+                        yearStart = new DateTime(tmpFrom.Year, 1, 1);
                         // The year range ends on the day before the next year starts.
                         this.Load(tmpFrom, tmpFrom.AddYears(1).AddDays(-1));
                         tmpFrom = tmpFrom.AddYears(1);
@@ -1094,7 +1094,7 @@ namespace Desktop.Classes
                         }
                         else if (loadStep == STEP.YEAR)
                         {
-                            correction = -1 * ((int)(tmp.m_Date - yearIncrementer).TotalDays);
+                            correction = -1 * ((int)(tmp.m_Date - yearStart).TotalDays);
                         }
                         else
                         {
@@ -1104,11 +1104,11 @@ namespace Desktop.Classes
                         tmp.m_Date = tmp.m_Date.AddDays(correction);
                         tmp.m_FirstEntry = tmp.m_FirstEntry.AddDays(correction);
                         tmp.m_LastEntry = tmp.m_LastEntry.AddDays(correction);
-                        localTmp.Add(tmp);
+                        periodRecords.Add(tmp);
                     }
                 }
                 DoDivision();
-                m_RecList = localTmp;
+                m_RecList = periodRecords;
                 // Two-way sensors count each visitor twice, so the summed period is halved here.
                 // Integer division drops the odd visit, so 5 becomes 2.
                 if (this.m_Bidirectional && currentStep != STEP.SUMMARY)
@@ -1366,17 +1366,17 @@ namespace Desktop.Classes
         /// A "_copy" suffix is stripped before the check. Non-numeric serials, or serials beyond
         /// the int range, are invalid.
         /// </summary>
-        public static bool isSerialValid(string tmps)
+        public static bool isSerialValid(string serial)
         {
-            int d1 = 0;
-            string tmpserial = tmps;
-            if (tmpserial.EndsWith("_copy"))
+            int number = 0;
+            string trimmedSerial = serial;
+            if (trimmedSerial.EndsWith("_copy"))
             {
-                tmpserial = tmps.Remove(tmpserial.Length - 5, 5);
+                trimmedSerial = serial.Remove(trimmedSerial.Length - 5, 5);
             }
-            if (int.TryParse(tmpserial, out d1))
+            if (int.TryParse(trimmedSerial, out number))
             {
-                return isSerialValid(d1);
+                return isSerialValid(number);
             }
             else
                 return false;
