@@ -1480,9 +1480,8 @@ namespace Desktop.Classes
 
             // The MAC comes from reply[27..32], which is the CollectorMac offsets 26 to 31 plus
             // one.
-            for (int i = 26; i < 26 + 6; i++) {   
-                int j = i - 26;
-                CollectorMac[j] = reply[i+1];
+            for (int i = (int)TCPIPsettings.CollectorMacLow; i <= (int)TCPIPsettings.CollectorMacHigh; i++) {
+                CollectorMac[i - (int)TCPIPsettings.CollectorMacLow] = reply[i + 1];
             }
             
             MainFormUpdate(collectorSettings);
